@@ -828,12 +828,13 @@ namespace StatBar
                 timer.Dispose();
                 tip.Dispose();
                 tipDelay.Dispose();
-                if (font != null) font.Dispose();
                 // The icon cache is cleared, and the app bar is disposed as well.
                 if (quickLaunch != null) quickLaunch.ClearIconCache();
                 if (appBar != null) appBar.Dispose();   // pro případ, že OnFormClosed nedoběhl
             }
             base.Dispose(disposing);
+            // The search box lays itself out with this font while the base class disposes it.
+            if (disposing && font != null) font.Dispose();
         }
     }
 }
