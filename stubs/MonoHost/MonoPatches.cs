@@ -66,7 +66,7 @@ namespace StatBar.MonoHost
             if (string.IsNullOrEmpty(root)) root = "/sys/class/power_supply";
             string[] supplies = Directory.Exists(root) ? Directory.GetDirectories(root).OrderBy(s => s).ToArray() : new string[0];
             string battery = supplies.FirstOrDefault(s => Read(s, "type") == "Battery");
-            string[] mains = supplies.Where(s => Read(s, "type") == "Mains" || Read(s, "type") == "USB").ToArray();
+            string[] mains = supplies.Where(s => new[] { "Mains", "USB" }.Contains(Read(s, "type"))).ToArray();
             string state = battery == null ? null : Read(battery, "status");
 
             PowerLineStatus line = mains.Length > 0
