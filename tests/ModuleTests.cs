@@ -49,14 +49,14 @@ namespace StatBar.Tests
         }
 
         [Fact]
-        public void DiskShowsFreeSpaceAndReportsTheFailedOpen()
+        public void DiskShowsFreeSpaceAndOpensTheDrive()
         {
             var drive = new DriveInfo("/");
             var disk = new DiskModule(drive);
             Assert.Contains(" z " + Format.Bytes(drive.TotalSize) + "\n", disk.GetTooltip(Point.Empty));
-            // Mono here cannot open a folder, so the click takes the error path.
-            Assert.Equal(1, Support.MessageBoxes(() => disk.OnClick(LeftClick, Point.Empty)));
-            Assert.Contains("Nelze otevřít /", Support.ReadLog());
+            string opened = null;
+            Assert.Equal(0, Support.MessageBoxes(() => opened = Support.Launched("explorer.exe", () => disk.OnClick(LeftClick, Point.Empty))));
+            Assert.Equal("/", opened);
         }
 
         [Fact]
@@ -207,9 +207,9 @@ namespace StatBar.Tests
                 Assert.Equal("", Support.ReadLog());
 
                 box.Text = " kočka a pes ";
-                // Mono here opens no URL, so the search ends on the error path, which names it.
-                Assert.Equal(1, Support.MessageBoxes(() => press(Keys.Return)));
-                Assert.Contains("Nelze otevřít https://www.google.com/search?q=ko%C4%8Dka%20a%20pes", Support.ReadLog());
+                string opened = null;
+                Assert.Equal(0, Support.MessageBoxes(() => opened = Support.Launched("explorer.exe", () => press(Keys.Return))));
+                Assert.Equal("https://www.google.com/search?q=ko%C4%8Dka%20a%20pes", opened);
                 Assert.Equal("", box.Text);
 
                 box.Text = "text";

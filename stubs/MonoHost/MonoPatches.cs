@@ -1,15 +1,20 @@
 /*
- * Stand-in for two framework members that Mono lacks on Linux, replaced with Harmony prefixes:
- * SystemInformation.PowerStatus (Mono's X11 driver throws NotImplementedException) is read from
- * /sys/class/power_supply, or from the folder named by STATBAR_POWER_SUPPLY; and
+ * Stand-in for framework members that Mono lacks or gets wrong on Linux, replaced with Harmony
+ * prefixes: SystemInformation.PowerStatus (Mono's X11 driver throws NotImplementedException) is
+ * read from /sys/class/power_supply, or from the folder named by STATBAR_POWER_SUPPLY;
  * NetworkInterface.GetIPStatistics (not implemented on Linux) hands on the same interface's IPv4
- * statistics, which Mono reads from /sys/class/net.
+ * statistics, which Mono reads from /sys/class/net; and the shell's "open" in Process.Start, which
+ * Mono cannot do for anything but a program, hands URLs, settings pages, folders and documents to
+ * the stand-in explorer.exe on PATH.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using HarmonyLib;
 
@@ -30,6 +35,8 @@ namespace StatBar.MonoHost
                 prefix: new HarmonyMethod(typeof(MonoPatches), nameof(PowerStatusPrefix)));
             harmony.Patch(AccessTools.Method(typeof(NetworkInterface), "GetIPStatistics"),
                 prefix: new HarmonyMethod(typeof(MonoPatches), nameof(IPStatisticsPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(Process), "Start", Type.EmptyTypes),
+                prefix: new HarmonyMethod(typeof(MonoPatches), nameof(StartPrefix)));
         }
 
         private static bool PowerStatusPrefix(ref PowerStatus __result)
@@ -42,6 +49,28 @@ namespace StatBar.MonoHost
         {
             __result = new IPv4Statistics(__instance.GetIPv4Statistics());
             return false;
+        }
+
+        private const int ExecuteAccess = 1;   // X_OK
+
+        [DllImport("libc")]
+        private static extern int access(string path, int mode);
+
+        /// <summary>
+        /// Shell-execute of a target that is not a program (a URI scheme, an existing folder or an
+        /// existing file that cannot be executed) starts explorer.exe with the target, quoted, and
+        /// then the arguments, as Windows' explorer.exe opens it. Anything else starts as before.
+        /// </summary>
+        private static void StartPrefix(Process __instance)
+        {
+            ProcessStartInfo info = __instance.StartInfo;
+            string target = info.FileName;
+            if (!info.UseShellExecute || string.IsNullOrEmpty(target)) return;
+            if (!Regex.IsMatch(target, "^[A-Za-z][A-Za-z0-9+.-]+:") && !Directory.Exists(target)
+                && !(File.Exists(target) && access(target, ExecuteAccess) != 0))
+                return;
+            info.FileName = "explorer.exe";
+            info.Arguments = "\"" + target + "\"" + (string.IsNullOrEmpty(info.Arguments) ? "" : " " + info.Arguments);
         }
 
         private static string Read(string folder, string name)
