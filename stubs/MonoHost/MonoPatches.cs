@@ -3,12 +3,15 @@
  * prefixes: SystemInformation.PowerStatus (Mono's X11 driver throws NotImplementedException) is
  * read from /sys/class/power_supply, or from the folder named by STATBAR_POWER_SUPPLY;
  * NetworkInterface.GetIPStatistics (not implemented on Linux) hands on the same interface's IPv4
- * statistics, which Mono reads from /sys/class/net; and the shell's "open" in Process.Start, which
+ * statistics, which Mono reads from /sys/class/net; the shell's "open" in Process.Start, which
  * Mono cannot do for anything but a program, hands URLs, settings pages, folders and documents to
- * the stand-in explorer.exe on PATH.
+ * the stand-in explorer.exe on PATH; and GroupBox's preferred size, which Mono measures from its
+ * children's current bounds (so each layout pass makes a group taller), is measured from their
+ * preferred sizes.
  */
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -37,6 +40,8 @@ namespace StatBar.MonoHost
                 prefix: new HarmonyMethod(typeof(MonoPatches), nameof(IPStatisticsPrefix)));
             harmony.Patch(AccessTools.Method(typeof(Process), "Start", Type.EmptyTypes),
                 prefix: new HarmonyMethod(typeof(MonoPatches), nameof(StartPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(GroupBox), "GetPreferredSizeCore"),
+                prefix: new HarmonyMethod(typeof(MonoPatches), nameof(GroupBoxSizePrefix)));
         }
 
         private static bool PowerStatusPrefix(ref PowerStatus __result)
@@ -71,6 +76,29 @@ namespace StatBar.MonoHost
                 return;
             info.FileName = "explorer.exe";
             info.Arguments = "\"" + target + "\"" + (string.IsNullOrEmpty(info.Arguments) ? "" : " " + info.Arguments);
+        }
+
+        /// <summary>
+        /// The largest preferred size of the group's children (their Size when not auto-sized; an
+        /// undocked child from where it stands), with their margins, plus the group's padding and
+        /// its caption's height.
+        /// </summary>
+        private static bool GroupBoxSizePrefix(GroupBox __instance, ref Size __result)
+        {
+            Padding padding = __instance.Padding;
+            int caption = __instance.Font.Height;
+            Size need = Size.Empty;
+            foreach (Control child in __instance.Controls)
+            {
+                Size size = child.AutoSize ? child.GetPreferredSize(Size.Empty) : child.Size;
+                Point at = child.Dock == DockStyle.None
+                    ? new Point(child.Left - padding.Left, child.Top - padding.Top - caption)
+                    : new Point(child.Margin.Left, child.Margin.Top);
+                need.Width = Math.Max(need.Width, at.X + size.Width + child.Margin.Right);
+                need.Height = Math.Max(need.Height, at.Y + size.Height + child.Margin.Bottom);
+            }
+            __result = new Size(need.Width + padding.Horizontal, need.Height + padding.Vertical + caption);
+            return false;
         }
 
         private static string Read(string folder, string name)
