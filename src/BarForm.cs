@@ -701,7 +701,10 @@ namespace StatBar
             // A new menu is built on every right click; its Closed handler disposes it once the
             // click has been processed.
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Nastavení…", null, delegate { OpenSettings(); }).Font = new Font(menu.Font, FontStyle.Bold);
+            // Disposing the menu leaves its items' fonts alone, so the bold one goes with it here.
+            Font bold = new Font(menu.Font, FontStyle.Bold);
+            menu.Disposed += delegate { bold.Dispose(); };
+            menu.Items.Add("Nastavení…", null, delegate { OpenSettings(); }).Font = bold;
             menu.Items.Add("Přidat do Rychlého spuštění…", null, delegate { AddQuickLaunchItem(); });
 
             ToolStripMenuItem edgeItem = new ToolStripMenuItem("Umístění");

@@ -103,6 +103,7 @@ namespace StatBar.Modules
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(160, rc.Theme.ForLevel(usage))))
                 gr.FillPolygon(fill, points.ToArray());
             gr.Clip = oldClip;
+            oldClip.Dispose();   // Clip hands out a copy, and setting it copies again
             gr.SmoothingMode = oldMode;
         }
 

@@ -95,9 +95,10 @@ namespace StatBar.Modules
                 }
                 catch (NetworkInformationException)
                 {
-                    // A failing interface adds nothing this round and causes a rebuild, with a
-                    // fresh baseline, on the next Update.
+                    // A failing interface adds nothing this round, so the partial sum gives no
+                    // rate; it causes a rebuild, with a fresh baseline, on the next Update.
                     interfacesDirty = true;
+                    lastTime = default(DateTime);
                 }
             }
 

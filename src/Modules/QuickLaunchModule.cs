@@ -182,8 +182,10 @@ namespace StatBar.Modules
             // The handlers capture item and index as they were when the menu opened. The default
             // action is shown in bold.
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Spustit", null, delegate { Launch(item, false); }).Font =
-                new Font(menu.Font, FontStyle.Bold);
+            // Disposing the menu leaves its items' fonts alone, so the bold one goes with it here.
+            Font bold = new Font(menu.Font, FontStyle.Bold);
+            menu.Disposed += delegate { bold.Dispose(); };
+            menu.Items.Add("Spustit", null, delegate { Launch(item, false); }).Font = bold;
             // Running as administrator is offered only for existing files. Opening the location is
             // offered for existing files or folders.
             if (File.Exists(item.Path))
