@@ -7,7 +7,6 @@
  * list buttons act only on the ListBox.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
