@@ -426,7 +426,7 @@ namespace StatBar
         private void OnDisplaySettingsChanged(object sender, EventArgs e)
         {
             // Marshals the re-dock onto the UI thread if needed.
-            RunOnUi(new Action(DockToEdge));
+            RunOnUi(DockToEdge);
         }
 
         private void OnUserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
@@ -437,7 +437,7 @@ namespace StatBar
                 || e.Category == UserPreferenceCategory.Color
                 || e.Category == UserPreferenceCategory.VisualStyle
                 || e.Category == UserPreferenceCategory.Locale)
-                RunOnUi(new Action(ApplyTheme));
+                RunOnUi(ApplyTheme);
         }
 
         private void RunOnUi(Action action)
@@ -556,7 +556,7 @@ namespace StatBar
             mouse = e.Location;
             // Klíč zahrnuje i oddíl (pozici v rámci modulu): kvůli němu se bublina obnovuje,
             // i když kurzor zůstal v témže modulu, ale ukazuje na jiný prvek.
-            object key = m == null ? null : (object)Tuple.Create(m, m.HoverPart(e.Location));
+            object key = m == null ? null : Tuple.Create(m, m.HoverPart(e.Location));
             // Tuple equality compares both parts by value, so moving within the same part leaves
             // the pending or shown bubble alone.
             if (!Equals(key, tipKey))

@@ -3,7 +3,6 @@
  * the right edge. The tooltip adds commit and cache figures from the performance info. Those
  * figures are counted in pages and converted to bytes.
  */
-using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -72,10 +71,10 @@ namespace StatBar.Modules
             if (CpuModule.TryPerformanceInfo(out info))
             {
                 // Page counts are multiplied by the page size to give bytes.
-                double page = ((UIntPtr)info.PageSize).ToUInt64();
-                text.Append("\nPotvrzeno: " + Format.Bytes(((UIntPtr)info.CommitTotal).ToUInt64() * page)
-                    + " / " + Format.Bytes(((UIntPtr)info.CommitLimit).ToUInt64() * page));
-                text.Append("\nMezipaměť: " + Format.Bytes(((UIntPtr)info.SystemCache).ToUInt64() * page));
+                double page = info.PageSize.ToUInt64();
+                text.Append("\nPotvrzeno: " + Format.Bytes(info.CommitTotal.ToUInt64() * page)
+                    + " / " + Format.Bytes(info.CommitLimit.ToUInt64() * page));
+                text.Append("\nMezipaměť: " + Format.Bytes(info.SystemCache.ToUInt64() * page));
             }
             text.Append("\n\nKlepnutím otevřete Sledování prostředků.");
             return text.ToString();

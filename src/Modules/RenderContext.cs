@@ -36,7 +36,7 @@ namespace StatBar.Modules
             // Width is unbounded and height limited to the bar, so the result is the single-line
             // width of the text.
             return TextRenderer.MeasureText(Graphics, text, Font,
-                new Size(int.MaxValue, BarHeight), TFlags.NoPrefix | TFlags.SingleLine | TFlags.VerticalCenter | TFlags.NoPadding).Width;
+                new Size(int.MaxValue, BarHeight), Flags).Width;
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace StatBar.Modules
             int width = TextWidth(text);
             TextRenderer.DrawText(Graphics, text, Font,
                 new Rectangle(x, bounds.Top, width + 2, bounds.Height),
-                color, Background, TFlags.NoPrefix | TFlags.SingleLine | TFlags.VerticalCenter | TFlags.NoPadding);
+                color, Background, Flags);
             return x + width;
         }
 
