@@ -74,31 +74,31 @@ namespace StatBar.Modules
             if (!showGraph()) return;
             x += rc.S(6f);
             int gw = rc.S(40f), top = b.Top + rc.S(4f), bottom = b.Bottom - rc.S(4f);
-            Rectangle g = Rectangle.FromLTRB(x, top, x + gw, bottom);
+            Rectangle graph = Rectangle.FromLTRB(x, top, x + gw, bottom);
             using (SolidBrush back = new SolidBrush(rc.Theme.Track))
-                rc.Graphics.FillRectangle(back, g);
+                rc.Graphics.FillRectangle(back, graph);
             double[] h = history.ToArray();
             // At least two values are needed to draw a line.
             if (h.Length < 2) return;
             // The spacing depends on HistoryLength, not on the current count, so a partial history
             // grows in from the right edge. At 40 pixels wide the step is 40 / 39 ≈ 1.03, and with
             // 10 values the start is right - 9 * step.
-            float step = g.Width / (float)(HistoryLength - 1);
-            float start = g.Right - (h.Length - 1) * step;
+            float step = graph.Width / (float)(HistoryLength - 1);
+            float start = graph.Right - (h.Length - 1) * step;
             List<PointF> points = new List<PointF>();
             // The first and last points sit on the bottom edge, so the polygon fills the area
             // under the curve.
-            points.Add(new PointF(start, g.Bottom));
+            points.Add(new PointF(start, graph.Bottom));
             for (int i = 0; i < h.Length; i++)
-                points.Add(new PointF(start + i * step, g.Bottom - (float)(h[i] / 100.0 * g.Height)));
-            points.Add(new PointF(g.Right, g.Bottom));
+                points.Add(new PointF(start + i * step, graph.Bottom - (float)(h[i] / 100.0 * graph.Height)));
+            points.Add(new PointF(graph.Right, graph.Bottom));
             Graphics gr = rc.Graphics;
             SmoothingMode oldMode = gr.SmoothingMode;
             gr.SmoothingMode = SmoothingMode.AntiAlias;
             // The clip keeps antialiased edges, and any value over 100, inside the graph
             // rectangle. It is restored afterwards.
             Region oldClip = gr.Clip;
-            gr.SetClip(g);
+            gr.SetClip(graph);
             // The fill colour follows the current usage and is partly transparent.
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(160, rc.Theme.ForLevel(usage))))
                 gr.FillPolygon(fill, points.ToArray());

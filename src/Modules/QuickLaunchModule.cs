@@ -99,15 +99,15 @@ namespace StatBar.Modules
             // Empty list: a dimmed plus sign is centred in the single slot instead of icons.
             if (Items.Count == 0)
             {
-                Rectangle ph = new Rectangle(Bounds.Left + (slot - rc.S(4f) - size) / 2,
-                                             Bounds.Top + (Bounds.Height - size) / 2, size, size);
+                Rectangle plus = new Rectangle(Bounds.Left + (slot - rc.S(4f) - size) / 2,
+                                               Bounds.Top + (Bounds.Height - size) / 2, size, size);
                 if (hovered == 0) FillHover(rc, Bounds.Left, slot - rc.S(4f));
                 using (Pen dim = new Pen(rc.Theme.Dim, Math.Max(1, rc.S(1.5f))))
                 {
                     // Each arm reaches 5 scaled units from the centre of the icon square.
                     int mid = size / 2, arm = rc.S(5f);
-                    g.DrawLine(dim, ph.Left + mid - arm, ph.Top + mid, ph.Left + mid + arm, ph.Top + mid);
-                    g.DrawLine(dim, ph.Left + mid, ph.Top + mid - arm, ph.Left + mid, ph.Top + mid + arm);
+                    g.DrawLine(dim, plus.Left + mid - arm, plus.Top + mid, plus.Left + mid + arm, plus.Top + mid);
+                    g.DrawLine(dim, plus.Left + mid, plus.Top + mid - arm, plus.Left + mid, plus.Top + mid + arm);
                 }
                 return;
             }
